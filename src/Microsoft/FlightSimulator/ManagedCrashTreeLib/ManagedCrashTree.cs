@@ -1,0 +1,71 @@
+using System;
+using SlimDX;
+using SlimDX.Direct3D9;
+using Microsoft.FlightSimulator.CrashTreeLib;
+
+namespace Microsoft.FlightSimulator.ManagedCrashTreeLib
+{
+	public unsafe partial class ManagedCrashTree : IDisposable
+	{
+		void Dispose( bool Disposing )
+		{
+			if( Disposing )
+			{
+				if( m_pTree != null )
+				{
+					// Copy the pointer first; it is cleared only after the native destructor runs
+					// and the memory is freed, so a second dispose finds null and does nothing.
+					CrashTree* t = m_pTree;
+					NativeMethods.DestructCrashTree( t );
+					NativeMethods.Delete( (void*)t );
+					m_pTree = null;
+				}
+			}
+		}
+
+		CrashTree* m_pTree;
+
+		public ManagedCrashTree( ref Vector3 min, ref Vector3 max )
+		{
+			// The trailing 0 is passed to Init unchanged; bounded trees take min and max by
+			// reference.
+			Init( ref min, ref max, 0 );
+		}
+
+		public ManagedCrashTree()
+		{
+			Init();
+		}
+
+		public void AddTriangle( ref CustomVertex.PositionNormalTextured pt1, ref CustomVertex.PositionNormalTextured pt2, ref CustomVertex.PositionNormalTextured pt3 )
+		{
+			// Add and remove share one path; the flag selects removal.
+			TriangleHelper( false, ref pt1, ref pt2, ref pt3 );
+		}
+
+		public void RemoveTriangle( ref CustomVertex.PositionNormalTextured pt1, ref CustomVertex.PositionNormalTextured pt2, ref CustomVertex.PositionNormalTextured pt3 )
+		{
+			TriangleHelper( true, ref pt1, ref pt2, ref pt3 );
+		}
+
+		public virtual void Dispose()
+		{
+			if( m_pTree != null )
+			{
+				CrashTree* t = m_pTree;
+				NativeMethods.DestructCrashTree( t );
+				NativeMethods.Delete( (void*)t );
+				m_pTree = null;
+			}
+			GC.SuppressFinalize( this );
+		}
+
+		protected void Release()
+		{
+			GC.SuppressFinalize( this );
+			// Passing false skips the tree release, so the native tree stays allocated after this
+			// call.
+			Dispose( false );
+		}
+	}
+}
