@@ -15,6 +15,8 @@ internal unsafe partial class Module1
     /// </summary>
     private const int TreeInitializedOffset = 28;
     private const int SparseLevelCountOffset = 32;
+    private const int SparseLevelsOffset = 36;
+    private const int SparseLevelCount = 9;
     private const int SparseRootOffset = 64;
     private const int DenseRowsOffset = 360;
     private const int DenseRowCountOffset = 364;
@@ -54,6 +56,11 @@ internal unsafe partial class Module1
 
     [DllImport("msvcr100.dll", CallingConvention = CallingConvention.Cdecl)]
     private static extern void* memmove(void* destination, void* source, uint count);
+
+    /// <summary>
+    /// Counts the triangle insert calls.
+    /// </summary>
+    internal static int gr;
 
     private static ByteStreamFields* Fields(SimpleByteStream* stream)
     {
@@ -257,6 +264,11 @@ internal unsafe partial class Module1
         }
     }
 
+    private static CrashTree.SparseTreeNode** SparseTreeNodeChildren(CrashTree.SparseTreeNode* node)
+    {
+        return (CrashTree.SparseTreeNode**)((byte*)node + 4);
+    }
+
     internal static CrashTree.SparseTreeLevel* InitSparseTreeLevel(CrashTree.SparseTreeLevel* level)
     {
         *(int*)level = 0;
@@ -393,6 +405,213 @@ internal unsafe partial class Module1
         ((byte*)tree)[TreeInitializedOffset] = 0;
         *DenseRows(tree) = null;
         *DenseRowCount(tree) = 0;
+    }
+
+    /// <summary>
+    /// Runs the native constructor: the nine sparse levels, the box vector, then InitCrashTree.
+    /// The tree has no bounds and is not initialized.
+    /// </summary>
+    internal static void ConstructCrashTree(CrashTree* tree)
+    {
+        for (int level = 0; level < SparseLevelCount; level++)
+        {
+            InitSparseTreeLevel((CrashTree.SparseTreeLevel*)((byte*)tree + SparseLevelsOffset) + level);
+        }
+        InitBoxVector((std.bm*)((byte*)tree + BoxVectorOffset));
+        InitCrashTree(tree);
+    }
+
+    /// <summary>
+    /// Stores the box as min and max - min, the int at byte 24 and a new root node, and marks the
+    /// tree initialized. Returns 9 when the root cannot be allocated.
+    /// </summary>
+    internal static int InitCrashTreeBounds(CrashTree* tree, XYZ* min, XYZ* max, int value)
+    {
+        CrashTree.SparseTreeNode* root = (CrashTree.SparseTreeNode*)malloc((uint)sizeof(CrashTree.SparseTreeNode));
+        if (root == null)
+        {
+            return 9;
+        }
+        float* box = (float*)tree;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            box[axis] = ((float*)min)[axis];
+            box[axis + 3] = ((float*)max)[axis] - box[axis];
+        }
+        *(int*)((byte*)tree + 24) = value;
+        *(CrashTree.SparseTreeNode**)((byte*)tree + SparseRootOffset) = InitSparseTreeNode(root);
+        *(int*)((byte*)tree + SparseLevelCountOffset) = SparseLevelCount;
+        ((byte*)tree)[TreeInitializedOffset] = 1;
+        return 0;
+    }
+
+    /// <summary>
+    /// A leaf cell is the tree's extent times pow(2, 1 - level count) on each axis.
+    /// </summary>
+    private static bool FitsLeafCell(CrashTree* tree, Box* box)
+    {
+        float scale = pow(2f, 1 - *(int*)((byte*)tree + SparseLevelCountOffset));
+        for (int axis = 0; axis < 3; axis++)
+        {
+            if (!FuzzyLTE(((float*)box)[axis + 3], ((float*)tree)[axis + 3] * scale))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    private static bool IsBoxInside(Box* inner, Box* outer)
+    {
+        float* i = (float*)inner;
+        float* o = (float*)outer;
+        for (int axis = 0; axis < 3; axis++)
+        {
+            if (!FuzzyLTE(o[axis], i[axis]) || !FuzzyLTE(i[axis] + i[axis + 3], o[axis] + o[axis + 3]))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    private static int MarkPoint(CrashTree* tree, XYZ* pt, int flag)
+    {
+        int hr = LocatePointInTree(tree, pt, flag);
+        if (hr == 0)
+        {
+            NotifyPointInserted(tree, pt);
+        }
+        return hr;
+    }
+
+    /// <summary>
+    /// Returns 2 for a tree that is not initialized and 7 for a triangle outside its box. A
+    /// triangle that fits a leaf cell marks the cells of its corners with flag; a larger one is
+    /// split at its edge midpoints into four.
+    /// </summary>
+    internal static int oq(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2, int flag)
+    {
+        if (!IsTreeInitialized(tree))
+        {
+            return 2;
+        }
+        Box bounds;
+        ComputeTriangleBounds(pt0, pt1, pt2, &bounds);
+        if (!IsBoxInside(&bounds, (Box*)tree))
+        {
+            return 7;
+        }
+        int hr;
+        if (FitsLeafCell(tree, &bounds))
+        {
+            hr = MarkPoint(tree, pt0, flag);
+            if (hr == 0)
+            {
+                hr = MarkPoint(tree, pt1, flag);
+            }
+            if (hr == 0)
+            {
+                hr = MarkPoint(tree, pt2, flag);
+            }
+            return hr;
+        }
+        XYZ mid01, mid12, mid20;
+        MakeMid(&mid01, pt0, pt1);
+        MakeMid(&mid12, pt1, pt2);
+        MakeMid(&mid20, pt2, pt0);
+        hr = oq(tree, pt0, &mid01, &mid20, flag);
+        if (hr == 0)
+        {
+            hr = oq(tree, &mid01, pt1, &mid12, flag);
+        }
+        if (hr == 0)
+        {
+            hr = oq(tree, &mid20, &mid12, pt2, flag);
+        }
+        if (hr == 0)
+        {
+            hr = oq(tree, &mid01, &mid12, &mid20, flag);
+        }
+        return hr;
+    }
+
+    /// <summary>
+    /// Sets the state of the leaf cell that holds pt, splitting the nodes above it on the way.
+    /// A split node has state 2 and its eight children in FlattenCellIndex order.
+    /// </summary>
+    internal static int ot(CrashTree* tree, CrashTree.SparseTreeNode* node, XYZ* pt, Box* box, int state)
+    {
+        if (FitsLeafCell(tree, box))
+        {
+            SetSparseTreeNodeState(node, state);
+            return 0;
+        }
+        CrashTree.SparseTreeNode** children = SparseTreeNodeChildren(node);
+        if (GetSparseTreeNodeState(node) != 2)
+        {
+            CrashTree.SparseTreeNode* split = (CrashTree.SparseTreeNode*)malloc(8u * (uint)sizeof(CrashTree.SparseTreeNode));
+            if (split == null)
+            {
+                return 9;
+            }
+            for (int i = 0; i < 8; i++)
+            {
+                InitSparseTreeNode(split + i);
+            }
+            *children = split;
+            SetSparseTreeNodeState(node, 2);
+        }
+        float* b = (float*)box;
+        float* p = (float*)pt;
+        Box childBox;
+        float* c = (float*)&childBox;
+        int* cell = stackalloc int[3];
+        for (int axis = 0; axis < 3; axis++)
+        {
+            float half = b[axis + 3] * 0.5f;
+            cell[axis] = GetUndriftedSpatialCoordinate((p[axis] - b[axis]) / half);
+            c[axis] = b[axis] + cell[axis] * half;
+            c[axis + 3] = half;
+        }
+        int idx;
+        int hr = FlattenCellIndex(cell[0], cell[1], cell[2], &idx);
+        if (hr != 0)
+        {
+            return hr;
+        }
+        return ot(tree, *children + idx, pt, &childBox, state);
+    }
+
+    private static void ReleaseSparseTreeNode(CrashTree.SparseTreeNode* node)
+    {
+        CrashTree.SparseTreeNode* children = *SparseTreeNodeChildren(node);
+        if (children != null)
+        {
+            for (int i = 0; i < 8; i++)
+            {
+                ReleaseSparseTreeNode(children + i);
+            }
+        }
+        ReleaseSparseTreeNodeBuffer(node);
+    }
+
+    /// <summary>
+    /// The native destructor: frees the sparse nodes, children first, then the root, the dense
+    /// rows and the box vector. The tree's own memory stays.
+    /// </summary>
+    internal static void ok(CrashTree* tree)
+    {
+        CrashTree.SparseTreeNode** root = (CrashTree.SparseTreeNode**)((byte*)tree + SparseRootOffset);
+        if (*root != null)
+        {
+            ReleaseSparseTreeNode(*root);
+            free(*root);
+            *root = null;
+        }
+        free(*DenseRows(tree));
+        *DenseRows(tree) = null;
+        ReleaseBoxVector((std.bm*)((byte*)tree + BoxVectorOffset));
     }
 
     internal static int InsertTriangleWithFlag(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2)
@@ -693,6 +912,18 @@ internal unsafe partial class Module1
         return rg(count, 0);
     }
 
+    /// <summary>
+    /// Allocates count boxes of 24 bytes. A count above MaxBoxCount returns null.
+    /// </summary>
+    internal static Box* rg(uint count, int reserved)
+    {
+        if (count > MaxBoxCount)
+        {
+            return null;
+        }
+        return (Box*)malloc(count * 24u);
+    }
+
     internal static std.NativeValueC* AssignCs(std.NativeValueC* target, std.NativeValueC* source)
     {
         return target;
@@ -804,6 +1035,16 @@ internal unsafe partial class Module1
     internal static Box* CopyBoxRange(Box* first, Box* last, Box* dest, std.NativeValueB* allocator)
     {
         return rp(first, last, dest, allocator, 0, default(std._Nonscalar_ptr_iterator_tag));
+    }
+
+    /// <summary>
+    /// Copies the boxes [first, last) to dest and returns the end of the copy.
+    /// </summary>
+    internal static Box* rp(Box* first, Box* last, Box* dest, std.NativeValueB* allocator, int reserved, std._Nonscalar_ptr_iterator_tag tag)
+    {
+        long count = last - first;
+        memmove(dest, first, (uint)(count * 24));
+        return dest + count;
     }
 
     internal static Box* ForwardBox(Box* arg)

@@ -60,6 +60,43 @@ namespace Microsoft.FlightSimulator.ManagedCrashTreeLib
 			GC.SuppressFinalize( this );
 		}
 
+		void Init()
+		{
+			m_pTree = (CrashTree*)NativeMethods.New( (uint)sizeof( CrashTree ) );
+			if( m_pTree == null )
+				throw new OutOfMemoryException();
+			Module1.ConstructCrashTree( m_pTree );
+		}
+
+		void Init( ref Vector3 min, ref Vector3 max, int value )
+		{
+			Init();
+			XYZ xyzMin, xyzMax;
+			float* pMin = (float*)&xyzMin;
+			float* pMax = (float*)&xyzMax;
+			pMin[0] = min.X; pMin[1] = min.Y; pMin[2] = min.Z;
+			pMax[0] = max.X; pMax[1] = max.Y; pMax[2] = max.Z;
+			ThrowOnError( Module1.InitCrashTreeBounds( m_pTree, &xyzMin, &xyzMax, value ) );
+		}
+
+		void TriangleHelper( bool bRemove, ref CustomVertex.PositionNormalTextured pt1, ref CustomVertex.PositionNormalTextured pt2, ref CustomVertex.PositionNormalTextured pt3 )
+		{
+			XYZ xyz1, xyz2, xyz3;
+			Module1.CopyVertexToXYZ( ref pt1, &xyz1 );
+			Module1.CopyVertexToXYZ( ref pt2, &xyz2 );
+			Module1.CopyVertexToXYZ( ref pt3, &xyz3 );
+			if( bRemove )
+				ThrowOnError( Module1.InsertTriangleWithoutFlag( m_pTree, &xyz1, &xyz2, &xyz3 ) );
+			else
+				ThrowOnError( Module1.InsertTriangleWithFlag( m_pTree, &xyz1, &xyz2, &xyz3 ) );
+		}
+
+		static void ThrowOnError( int hr )
+		{
+			if( hr != 0 )
+				throw new InvalidOperationException( "Crash tree error " + hr );
+		}
+
 		protected void Release()
 		{
 			GC.SuppressFinalize( this );
