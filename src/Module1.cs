@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Xml;
 using Microsoft.FlightSimulator.CrashTreeLib;
@@ -112,6 +113,7 @@ internal unsafe partial class Module1
             s->OwnsBuffer = 1;
             return true;
         }
+        free(buffer);
         return false;
     }
 
@@ -1113,7 +1115,7 @@ internal unsafe partial class Module1
         {
             return false;
         }
-        *value = Convert.ToSingle(xmlRead.Value);
+        *value = Convert.ToSingle(xmlRead.Value, CultureInfo.InvariantCulture);
         return true;
     }
 

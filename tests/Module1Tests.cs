@@ -1,3 +1,6 @@
+using System.Globalization;
+using System.IO;
+using System.Xml;
 using Microsoft.FlightSimulator.CrashTreeLib;
 using Xunit;
 
@@ -50,5 +53,24 @@ public unsafe class Module1Tests
 		Assert.True( Module1.FuzzyLTE( 1f, 2f ) );
 		Assert.True( Module1.FuzzyLTE( 1.00005f, 1f ) );
 		Assert.False( Module1.FuzzyLTE( 1.001f, 1f ) );
+	}
+
+	[Fact]
+	public void FloatAttributeReadsADecimalPointWhateverTheCulture()
+	{
+		var culture = CultureInfo.CurrentCulture;
+		CultureInfo.CurrentCulture = new CultureInfo( "de-DE" );
+		try
+		{
+			var xmlRead = new XmlTextReader( new StringReader( "<b x=\"1.5\"/>" ) );
+			xmlRead.Read();
+			float value;
+			Assert.True( Module1.ReadFloatAttribute( xmlRead, "x", &value ) );
+			Assert.Equal( 1.5f, value );
+		}
+		finally
+		{
+			CultureInfo.CurrentCulture = culture;
+		}
 	}
 }
