@@ -61,7 +61,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Counts the triangle insert calls.
     /// </summary>
-    internal static int gr;
+    internal static int TriangleInsertCount;
 
     private static ByteStreamFields* Fields(SimpleByteStream* stream)
     {
@@ -492,7 +492,7 @@ internal unsafe partial class Module1
     /// triangle that fits a leaf cell marks the cells of its corners with flag; a larger one is
     /// split at its edge midpoints into four.
     /// </summary>
-    internal static int oq(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2, int flag)
+    internal static int MarkTriangle(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2, int flag)
     {
         if (!IsTreeInitialized(tree))
         {
@@ -522,18 +522,18 @@ internal unsafe partial class Module1
         MakeMid(&mid01, pt0, pt1);
         MakeMid(&mid12, pt1, pt2);
         MakeMid(&mid20, pt2, pt0);
-        hr = oq(tree, pt0, &mid01, &mid20, flag);
+        hr = MarkTriangle(tree, pt0, &mid01, &mid20, flag);
         if (hr == 0)
         {
-            hr = oq(tree, &mid01, pt1, &mid12, flag);
+            hr = MarkTriangle(tree, &mid01, pt1, &mid12, flag);
         }
         if (hr == 0)
         {
-            hr = oq(tree, &mid20, &mid12, pt2, flag);
+            hr = MarkTriangle(tree, &mid20, &mid12, pt2, flag);
         }
         if (hr == 0)
         {
-            hr = oq(tree, &mid01, &mid12, &mid20, flag);
+            hr = MarkTriangle(tree, &mid01, &mid12, &mid20, flag);
         }
         return hr;
     }
@@ -542,7 +542,7 @@ internal unsafe partial class Module1
     /// Sets the state of the leaf cell that holds pt, splitting the nodes above it on the way.
     /// A split node has state 2 and its eight children in FlattenCellIndex order.
     /// </summary>
-    internal static int ot(CrashTree* tree, CrashTree.SparseTreeNode* node, XYZ* pt, Box* box, int state)
+    internal static int SetLeafCellState(CrashTree* tree, CrashTree.SparseTreeNode* node, XYZ* pt, Box* box, int state)
     {
         if (FitsLeafCell(tree, box))
         {
@@ -582,7 +582,7 @@ internal unsafe partial class Module1
         {
             return hr;
         }
-        return ot(tree, *children + idx, pt, &childBox, state);
+        return SetLeafCellState(tree, *children + idx, pt, &childBox, state);
     }
 
     private static void ReleaseSparseTreeNode(CrashTree.SparseTreeNode* node)
@@ -602,7 +602,7 @@ internal unsafe partial class Module1
     /// The native destructor: frees the sparse nodes, children first, then the root, the dense
     /// rows and the box vector. The tree's own memory stays.
     /// </summary>
-    internal static void ok(CrashTree* tree)
+    internal static void DestructCrashTree(CrashTree* tree)
     {
         CrashTree.SparseTreeNode** root = (CrashTree.SparseTreeNode**)((byte*)tree + SparseRootOffset);
         if (*root != null)
@@ -618,22 +618,22 @@ internal unsafe partial class Module1
 
     internal static int InsertTriangleWithFlag(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2)
     {
-        // gr counts insert calls, whichever flag is passed.
-        gr = gr + 1;
-        return oq(tree, pt0, pt1, pt2, 1);
+        // Counts insert calls, whichever flag is passed.
+        TriangleInsertCount = TriangleInsertCount + 1;
+        return MarkTriangle(tree, pt0, pt1, pt2, 1);
     }
 
     internal static int InsertTriangleWithoutFlag(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2)
     {
-        gr = gr + 1;
-        return oq(tree, pt0, pt1, pt2, 0);
+        TriangleInsertCount = TriangleInsertCount + 1;
+        return MarkTriangle(tree, pt0, pt1, pt2, 0);
     }
 
     internal static int LocatePointInTree(CrashTree* tree, XYZ* pt, int nodeState)
     {
         CrashTree.SparseTreeNode* root = *(CrashTree.SparseTreeNode**)((byte*)tree + SparseRootOffset);
         // The tree's leading bytes are passed as the root bounding box.
-        return ot(tree, root, pt, (Box*)tree, nodeState);
+        return SetLeafCellState(tree, root, pt, (Box*)tree, nodeState);
     }
 
     internal static void NotifyPointInserted(CrashTree* tree, XYZ* point)
@@ -911,13 +911,13 @@ internal unsafe partial class Module1
 
     internal static Box* AllocateBoxes(std.NativeValueB* allocator, uint count)
     {
-        return rg(count, 0);
+        return AllocateBoxMemory(count, 0);
     }
 
     /// <summary>
     /// Allocates count boxes of 24 bytes. A count above MaxBoxCount returns null.
     /// </summary>
-    internal static Box* rg(uint count, int reserved)
+    internal static Box* AllocateBoxMemory(uint count, int reserved)
     {
         if (count > MaxBoxCount)
         {
@@ -1022,7 +1022,7 @@ internal unsafe partial class Module1
 
     internal static Box* InsertBoxesAt(std.bm* vector, Box* first, Box* last, Box* ptr)
     {
-        return rp(first, last, ptr, (std.NativeValueB*)((byte*)vector + 12), 0, default(std._Nonscalar_ptr_iterator_tag));
+        return CopyBoxRangeTagged(first, last, ptr, (std.NativeValueB*)((byte*)vector + 12), 0, default(std._Nonscalar_ptr_iterator_tag));
     }
 
     internal static Box* AddressOfBox(Box* value)
@@ -1036,13 +1036,13 @@ internal unsafe partial class Module1
 
     internal static Box* CopyBoxRange(Box* first, Box* last, Box* dest, std.NativeValueB* allocator)
     {
-        return rp(first, last, dest, allocator, 0, default(std._Nonscalar_ptr_iterator_tag));
+        return CopyBoxRangeTagged(first, last, dest, allocator, 0, default(std._Nonscalar_ptr_iterator_tag));
     }
 
     /// <summary>
     /// Copies the boxes [first, last) to dest and returns the end of the copy.
     /// </summary>
-    internal static Box* rp(Box* first, Box* last, Box* dest, std.NativeValueB* allocator, int reserved, std._Nonscalar_ptr_iterator_tag tag)
+    internal static Box* CopyBoxRangeTagged(Box* first, Box* last, Box* dest, std.NativeValueB* allocator, int reserved, std._Nonscalar_ptr_iterator_tag tag)
     {
         long count = last - first;
         memmove(dest, first, (uint)(count * 24));
@@ -1155,8 +1155,8 @@ internal unsafe partial class Module1
 
     internal static void* DeleteCrashTree(CrashTree* tree, uint flags)
     {
-        ok(tree);
-        // Bit 1 of flags frees the tree memory after ok has run on it.
+        DestructCrashTree(tree);
+        // Bit 1 of flags frees the tree memory after DestructCrashTree has run on it.
         if ((flags & 1u) != 0u)
         {
             free(tree);

@@ -41,7 +41,7 @@ namespace Microsoft.FlightSimulator.CrashTreeLib
 
 		internal static void DestructCrashTree( CrashTree* tree )
 		{
-			Module1.ok( tree );
+			Module1.DestructCrashTree( tree );
 		}
 	}
 }
