@@ -68,7 +68,7 @@ internal unsafe partial class Module1
         return (ByteStreamFields*)stream;
     }
 
-    private static BoxVectorFields* Fields(std.bm* vector)
+    private static BoxVectorFields* Fields(std.BoxVector* vector)
     {
         return (BoxVectorFields*)vector;
     }
@@ -419,7 +419,7 @@ internal unsafe partial class Module1
         {
             InitSparseTreeLevel((CrashTree.SparseTreeLevel*)((byte*)tree + SparseLevelsOffset) + level);
         }
-        InitBoxVector((std.bm*)((byte*)tree + BoxVectorOffset));
+        InitBoxVector((std.BoxVector*)((byte*)tree + BoxVectorOffset));
         InitCrashTree(tree);
     }
 
@@ -613,7 +613,7 @@ internal unsafe partial class Module1
         }
         free(*DenseRows(tree));
         *DenseRows(tree) = null;
-        ReleaseBoxVector((std.bm*)((byte*)tree + BoxVectorOffset));
+        ReleaseBoxVector((std.BoxVector*)((byte*)tree + BoxVectorOffset));
     }
 
     internal static int InsertTriangleWithFlag(CrashTree* tree, XYZ* pt0, XYZ* pt1, XYZ* pt2)
@@ -740,7 +740,7 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    internal static std.bm* InitBoxVector(std.bm* vector)
+    internal static std.BoxVector* InitBoxVector(std.BoxVector* vector)
     {
         BoxVectorFields* v = Fields(vector);
         v->First = null;
@@ -749,7 +749,7 @@ internal unsafe partial class Module1
         return vector;
     }
 
-    internal static void ReleaseBoxVector(std.bm* vector)
+    internal static void ReleaseBoxVector(std.BoxVector* vector)
     {
         BoxVectorFields* v = Fields(vector);
         if (v->First != null)
@@ -761,18 +761,18 @@ internal unsafe partial class Module1
         v->End = null;
     }
 
-    internal static uint GetBoxVectorSize(std.bm* vector)
+    internal static uint GetBoxVectorSize(std.BoxVector* vector)
     {
         BoxVectorFields* v = Fields(vector);
         return (uint)(v->Last - v->First);
     }
 
-    internal static Box* GetBoxAt(std.bm* vector, uint position)
+    internal static Box* GetBoxAt(std.BoxVector* vector, uint position)
     {
         return Fields(vector)->First + position;
     }
 
-    internal static std.cj* AssignStreamPointer(std.cj* holder, SimpleByteStream* stream)
+    internal static std.StreamPointer* AssignStreamPointer(std.StreamPointer* holder, SimpleByteStream* stream)
     {
         *(SimpleByteStream**)holder = stream;
         return holder;
@@ -782,7 +782,7 @@ internal unsafe partial class Module1
     /// Frees both the stream's owned buffer and the stream struct itself, so the struct must come
     /// from malloc.
     /// </summary>
-    internal static void DestroyStreamPointer(std.cj* holder)
+    internal static void DestroyStreamPointer(std.StreamPointer* holder)
     {
         SimpleByteStream* stream = *(SimpleByteStream**)holder;
         if (stream != null)
@@ -792,12 +792,12 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static SimpleByteStream* GetStreamPointer(std.cj* holder)
+    internal static SimpleByteStream* GetStreamPointer(std.StreamPointer* holder)
     {
         return *(SimpleByteStream**)holder;
     }
 
-    internal static SimpleByteStream* GetStreamPointerConst(std.cj* holder)
+    internal static SimpleByteStream* GetStreamPointerConst(std.StreamPointer* holder)
     {
         return *(SimpleByteStream**)holder;
     }
@@ -806,14 +806,14 @@ internal unsafe partial class Module1
     /// Transfers ownership to the caller. The holder is left null, so a later destroy frees
     /// nothing.
     /// </summary>
-    internal static SimpleByteStream* ReleaseStreamPointer(std.cj* holder)
+    internal static SimpleByteStream* ReleaseStreamPointer(std.StreamPointer* holder)
     {
         SimpleByteStream* stream = *(SimpleByteStream**)holder;
         *(SimpleByteStream**)holder = null;
         return stream;
     }
 
-    internal static void ResetStreamPointer(std.cj* holder, SimpleByteStream* stream)
+    internal static void ResetStreamPointer(std.StreamPointer* holder, SimpleByteStream* stream)
     {
         SimpleByteStream* current = *(SimpleByteStream**)holder;
         // Storing the pointer the holder already has does not free it. Otherwise the holder would
@@ -843,29 +843,29 @@ internal unsafe partial class Module1
         return target;
     }
 
-    internal static uint GetBoxVectorCapacity(std.bm* vector)
+    internal static uint GetBoxVectorCapacity(std.BoxVector* vector)
     {
         BoxVectorFields* v = Fields(vector);
         return (uint)(v->End - v->First);
     }
 
-    internal static uint GetBoxVectorMaxSize(std.bm* vector)
+    internal static uint GetBoxVectorMaxSize(std.BoxVector* vector)
     {
         return MaxBoxCount;
     }
 
-    internal static void ClearBoxVectorRange(std.bm* vector, Box* first, Box* last)
+    internal static void ClearBoxVectorRange(std.BoxVector* vector, Box* first, Box* last)
     {
     }
 
-    internal static bool IsBoxPointerInRange(std.bm* vector, Box* ptr)
+    internal static bool IsBoxPointerInRange(std.BoxVector* vector, Box* ptr)
     {
         BoxVectorFields* v = Fields(vector);
         // Half-open test: Last itself is outside the range.
         return ptr < v->Last && v->First <= ptr;
     }
 
-    internal static void ResetBoxVector(std.bm* vector)
+    internal static void ResetBoxVector(std.BoxVector* vector)
     {
         BoxVectorFields* v = Fields(vector);
         if (v->First != null)
@@ -877,11 +877,11 @@ internal unsafe partial class Module1
         v->End = null;
     }
 
-    internal static void EraseBoxRange(std.bm* vector, Box* first, Box* last)
+    internal static void EraseBoxRange(std.BoxVector* vector, Box* first, Box* last)
     {
     }
 
-    internal static std.cp* InitAllocatorVector(std.cp* vector, std.NativeValueB* allocator)
+    internal static std.AllocatorVector* InitAllocatorVector(std.AllocatorVector* vector, std.BoxAllocator* allocator)
     {
         BoxVectorFields* v = (BoxVectorFields*)vector;
         v->First = null;
@@ -890,26 +890,26 @@ internal unsafe partial class Module1
         return vector;
     }
 
-    internal static void DestroyAllocatorVector(std.cp* vector)
+    internal static void DestroyAllocatorVector(std.AllocatorVector* vector)
     {
     }
 
-    internal static std.NativeValueB* GetAllocator(std.NativeValueB* allocator)
+    internal static std.BoxAllocator* GetAllocator(std.BoxAllocator* allocator)
     {
         return allocator;
     }
 
-    internal static std.NativeValueB* AssignAllocator(std.NativeValueB* target, std.NativeValueB* source)
+    internal static std.BoxAllocator* AssignAllocator(std.BoxAllocator* target, std.BoxAllocator* source)
     {
         return target;
     }
 
-    internal static void DeallocateBoxes(std.NativeValueB* allocator, Box* ptr, uint count)
+    internal static void DeallocateBoxes(std.BoxAllocator* allocator, Box* ptr, uint count)
     {
         free(ptr);
     }
 
-    internal static Box* AllocateBoxes(std.NativeValueB* allocator, uint count)
+    internal static Box* AllocateBoxes(std.BoxAllocator* allocator, uint count)
     {
         return AllocateBoxMemory(count, 0);
     }
@@ -935,7 +935,7 @@ internal unsafe partial class Module1
     /// Grows capacity by half, so 10 becomes 15. If adding the half would pass MaxBoxCount, growth
     /// falls to 0. In every case the result is raised to at least the requested count.
     /// </summary>
-    internal static uint CalculateBoxGrowth(std.bm* vector, uint count)
+    internal static uint CalculateBoxGrowth(std.BoxVector* vector, uint count)
     {
         uint capacity = GetBoxVectorCapacity(vector);
         uint half = capacity >> 1;
@@ -955,7 +955,7 @@ internal unsafe partial class Module1
         return grown;
     }
 
-    internal static uint GetAllocatorMaxSize(std.NativeValueB* allocator)
+    internal static uint GetAllocatorMaxSize(std.BoxAllocator* allocator)
     {
         return MaxBoxCount;
     }
@@ -1020,9 +1020,9 @@ internal unsafe partial class Module1
         return WriteBytesToStream(stream, (byte*)item, 24u);
     }
 
-    internal static Box* InsertBoxesAt(std.bm* vector, Box* first, Box* last, Box* ptr)
+    internal static Box* InsertBoxesAt(std.BoxVector* vector, Box* first, Box* last, Box* ptr)
     {
-        return CopyBoxRangeTagged(first, last, ptr, (std.NativeValueB*)((byte*)vector + 12), 0, default(std._Nonscalar_ptr_iterator_tag));
+        return CopyBoxRangeTagged(first, last, ptr, (std.BoxAllocator*)((byte*)vector + 12), 0, default(std._Nonscalar_ptr_iterator_tag));
     }
 
     internal static Box* AddressOfBox(Box* value)
@@ -1030,11 +1030,11 @@ internal unsafe partial class Module1
         return value;
     }
 
-    internal static void DestroyBoxRange(Box* first, Box* last, std.NativeValueB* allocator)
+    internal static void DestroyBoxRange(Box* first, Box* last, std.BoxAllocator* allocator)
     {
     }
 
-    internal static Box* CopyBoxRange(Box* first, Box* last, Box* dest, std.NativeValueB* allocator)
+    internal static Box* CopyBoxRange(Box* first, Box* last, Box* dest, std.BoxAllocator* allocator)
     {
         return CopyBoxRangeTagged(first, last, dest, allocator, 0, default(std._Nonscalar_ptr_iterator_tag));
     }
@@ -1042,7 +1042,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// Copies the boxes [first, last) to dest and returns the end of the copy.
     /// </summary>
-    internal static Box* CopyBoxRangeTagged(Box* first, Box* last, Box* dest, std.NativeValueB* allocator, int reserved, std._Nonscalar_ptr_iterator_tag tag)
+    internal static Box* CopyBoxRangeTagged(Box* first, Box* last, Box* dest, std.BoxAllocator* allocator, int reserved, std._Nonscalar_ptr_iterator_tag tag)
     {
         long count = last - first;
         memmove(dest, first, (uint)(count * 24));
@@ -1064,7 +1064,7 @@ internal unsafe partial class Module1
         return default(std._Nonscalar_ptr_iterator_tag);
     }
 
-    internal static void DestroyBoxRangeTagged(Box* first, Box* last, std.NativeValueB* allocator, std._Nonscalar_ptr_iterator_tag tag)
+    internal static void DestroyBoxRangeTagged(Box* first, Box* last, std.BoxAllocator* allocator, std._Nonscalar_ptr_iterator_tag tag)
     {
     }
 
@@ -1073,11 +1073,11 @@ internal unsafe partial class Module1
         return null;
     }
 
-    internal static void ConstructBoxAt(std.NativeValueB* allocator, Box* dest)
+    internal static void ConstructBoxAt(std.BoxAllocator* allocator, Box* dest)
     {
     }
 
-    internal static void DestroyBoxAt(std.NativeValueB* allocator, Box* ptr)
+    internal static void DestroyBoxAt(std.BoxAllocator* allocator, Box* ptr)
     {
     }
 

@@ -5,22 +5,22 @@ using System.Runtime.InteropServices;
 namespace std
 {
 	[StructLayout( LayoutKind.Sequential, Size = 24 )]
-	internal struct bm { }
+	internal struct BoxVector { }
 
 	[StructLayout( LayoutKind.Sequential, Size = 1 )]
 	internal struct au { }
 
 	[StructLayout( LayoutKind.Sequential, Size = 8 )]
-	internal struct cj { }
+	internal struct StreamPointer { }
 
 	[StructLayout( LayoutKind.Sequential, Size = 24 )]
-	internal struct cp { }
+	internal struct AllocatorVector { }
 
 	[StructLayout( LayoutKind.Sequential, Size = 1 )]
 	internal struct NativeValueA { }
 
 	[StructLayout( LayoutKind.Sequential, Size = 1 )]
-	internal struct NativeValueB { }
+	internal struct BoxAllocator { }
 
 	[StructLayout( LayoutKind.Sequential, Size = 1 )]
 	internal struct NativeValueC { }
