@@ -13,11 +13,10 @@ namespace Microsoft.FlightSimulator.ManagedCrashTreeLib
 			{
 				if( m_pTree != null )
 				{
-					// Copy the pointer first; it is cleared only after the native destructor runs
-					// and the memory is freed, so a second dispose finds null and does nothing.
-					CrashTree* t = m_pTree;
-					NativeMethods.DestructCrashTree( t );
-					NativeMethods.Delete( (void*)t );
+					// The pointer is cleared only after the native destructor runs and the memory
+					// is freed, so a second dispose finds null and does nothing.
+					NativeMethods.DestructCrashTree( m_pTree );
+					NativeMethods.Delete( m_pTree );
 					m_pTree = null;
 				}
 			}
@@ -52,9 +51,8 @@ namespace Microsoft.FlightSimulator.ManagedCrashTreeLib
 		{
 			if( m_pTree != null )
 			{
-				CrashTree* t = m_pTree;
-				NativeMethods.DestructCrashTree( t );
-				NativeMethods.Delete( (void*)t );
+				NativeMethods.DestructCrashTree( m_pTree );
+				NativeMethods.Delete( m_pTree );
 				m_pTree = null;
 			}
 			GC.SuppressFinalize( this );
